@@ -54,7 +54,6 @@ namespace WinCore
         /// of the same path under the repair folder.
         /// </summary>
         private int nrFilesToRepair = 0;
-        private int currentNrFileRepairing = 0;
         private bool selectionShown = false;
         private FileSystemInfo currentRepairFile = null;
         private GlobalHotKeys ghk;
@@ -229,10 +228,10 @@ namespace WinCore
             if (mediafiles.Count == 0) return;
 
             mediaPosition = mediaElem1.Position;
-            // Wraps to the first entry after the last. The following loop skips folder entries.
+            // Wraps to the first entry after the last, also while the loop skips folder entries.
             currentMedia = (currentMedia + 1) % mediafiles.Count;
             while (!MediaTools.IsMovie(mediafiles[currentMedia]))
-                ++currentMedia;
+                currentMedia = (currentMedia + 1) % mediafiles.Count;
 
             LoadMovie(currentMedia);
         }
@@ -397,8 +396,9 @@ namespace WinCore
         {
             if(dir == null)
             {
-                // With no folder given, lists the top level of the local repair output folder.
-                dir = new DirectoryInfo("c:\\DalbeRa\\repairfiles\\");
+                // With no folder given, lists the top level of the local repair output folder,
+                // created here when no movie was repaired yet.
+                dir = Directory.CreateDirectory("c:\\DalbeRa\\repairfiles\\");
             }
 
             // Lists nothing while no stick is mounted, which leaves the previous list untouched.
@@ -473,13 +473,16 @@ namespace WinCore
                 selectionShown = false;
                 doneRepairing = false;
 
-                // Removing the stick deletes every repaired copy. Folder deletes ignore errors,
-                // but a file that fails to delete stops this tick with an exception.
+                // Removing the stick deletes every repaired copy. File and folder deletes ignore
+                // errors, such as a file that MP4Box is still writing.
                 string[] files = Directory.GetFiles("c:\\DalbeRa\\repairfiles\\");
 
                 foreach (string file in files)
                 {
-                    File.Delete(file);
+                    try
+                    {
+                        File.Delete(file);
+                    }catch(Exception e1) { }
                 }
 
                 string[] directories = Directory.GetDirectories("c:\\DalbeRa\\repairfiles\\");
@@ -726,13 +729,6 @@ namespace WinCore
             // colon comes earlier in the path.
             repairList[currentRepairProcesId.ToString()] = repairList[currentRepairProcesId.ToString()].ToString().Substring(0, repairList[currentRepairProcesId.ToString()].ToString().LastIndexOf(':')) + ": Done!";
             currentRepairProcesId = 0;
-            ++currentNrFileRepairing;
-            // Compared with the count from the latest recount, which has already dropped for files
-            // finished since then.
-            if (currentNrFileRepairing == nrFilesToRepair)
-            {
-                doneRepairing = true;
-            }
         }
 
         private void repairTimer_Tick(object sender, System.EventArgs e)
