@@ -473,8 +473,14 @@ namespace WinCore
                 selectionShown = false;
                 doneRepairing = false;
 
+                // A stick pulled during playback leaves the hotkeys of that playback registered.
+                if (ghk != null)
+                    ghk.UnregisterAll();
+
                 // Removing the stick deletes every repaired copy. File and folder deletes ignore
-                // errors, such as a file that MP4Box is still writing.
+                // errors, such as a file that MP4Box is still writing. The folder is created first
+                // for a stick pulled before anything made it.
+                Directory.CreateDirectory("c:\\DalbeRa\\repairfiles\\");
                 string[] files = Directory.GetFiles("c:\\DalbeRa\\repairfiles\\");
 
                 foreach (string file in files)
@@ -538,6 +544,7 @@ namespace WinCore
                 // accepted.
                 if(removableDisk == null || removableDisk.VolumeLabel != repairRemovableDisk.VolumeLabel  )
                 {
+                    lock (repairList)
                     repairList.Clear();
                 }
 
@@ -574,15 +581,7 @@ namespace WinCore
                         rect.Visibility = Visibility.Hidden;
                         XamlTools.Refresh(converting);
                         XamlTools.Refresh(element);
-                        try
-                        {
-                            // The repair blocks for up to 10 minutes per MP4Box step, so it runs
-                            // off the UI thread.
-                            Thread workerThread = new Thread(() => {
-                                startRepairProcess1(file);
-                            });
-                            workerThread.Start(); 
-                        }catch(Exception e1) {
+                        Action<Exception> showRepairError = e1 => {
                             converting.Text += "\nError recovering the file: " + e1.Message;
                             XamlTools.Refresh(element);
                             Thread.Sleep(3000);
@@ -591,6 +590,25 @@ namespace WinCore
                             mediaElem1.Source = null;
                             repairRemovableDisk = null;
                             element.Visibility = Visibility.Hidden;
+                        };
+                        try
+                        {
+                            // The repair blocks for up to 10 minutes per MP4Box step, so it runs
+                            // off the UI thread. A failure there, such as a missing MP4Box, is
+                            // shown on the UI thread and ends the repair, so a later tick starts
+                            // one again.
+                            Thread workerThread = new Thread(() => {
+                                try
+                                {
+                                    startRepairProcess1(file);
+                                }catch(Exception e2) {
+                                    Dispatcher.Invoke(showRepairError, e2);
+                                    currentRepairProcesId = 0;
+                                }
+                            });
+                            workerThread.Start(); 
+                        }catch(Exception e1) {
+                            showRepairError(e1);
                         }
                        
                         
@@ -634,9 +652,10 @@ namespace WinCore
             proc1.Start();
 
             // Replaces the placeholder 1 and is used as the repairList key until proc2_Exited
-            // resets it to 0.
+            // or a failure on the worker thread resets it to 0.
             currentRepairProcesId = proc1.Id;
 
+            lock (repairList)
             repairList.Add(proc1.Id.ToString(), currentRepairFile.FullName + ": Repairing...");
 
             proc1.BeginOutputReadLine();
@@ -710,14 +729,21 @@ namespace WinCore
 
         private void proc1_Exited(object sender, System.EventArgs e)
         {
-            // A missing .h264 means the extraction failed. The file is marked done without a
-            // second step, and no .mp4 is made, so it is counted again on the next check.
-            if (File.Exists(currentRepairFile.FullName.Replace(repairRemovableDisk.Name.ToString(), "c:\\DalbeRa\\repairfiles\\").Replace(".mp4", ".h264")))
+            // The stick's root is taken from the file itself, since the UI thread nulls
+            // repairRemovableDisk when the stick is pulled during the repair.
+            string root = Path.GetPathRoot(currentRepairFile.FullName);
+            // A missing .h264 means the extraction failed. The original is then copied as it is,
+            // so it counts as done and is not repaired again on every check.
+            if (File.Exists(currentRepairFile.FullName.Replace(root, "c:\\DalbeRa\\repairfiles\\").Replace(".mp4", ".h264")))
             {
-                FileInfo file = new FileInfo(currentRepairFile.FullName.Replace(repairRemovableDisk.Name.ToString(), "c:\\DalbeRa\\repairfiles\\").Replace(".mp4", ".h264"));
+                FileInfo file = new FileInfo(currentRepairFile.FullName.Replace(root, "c:\\DalbeRa\\repairfiles\\").Replace(".mp4", ".h264"));
                 startRepairProcess2(file);
             }else
             {
+                try
+                {
+                    File.Copy(currentRepairFile.FullName, currentRepairFile.FullName.Replace(root, "c:\\DalbeRa\\repairfiles\\"), true);
+                }catch(Exception e1) { }
                 proc2_Exited(null,null);
             }
         }
@@ -727,6 +753,7 @@ namespace WinCore
             currentRepairFile = null;
             // Replaces the text after the last colon of the status line with "Done!". The drive
             // colon comes earlier in the path.
+            lock (repairList)
             repairList[currentRepairProcesId.ToString()] = repairList[currentRepairProcesId.ToString()].ToString().Substring(0, repairList[currentRepairProcesId.ToString()].ToString().LastIndexOf(':')) + ": Done!";
             currentRepairProcesId = 0;
         }
@@ -738,6 +765,7 @@ namespace WinCore
             converting.Text = "Currently repairing corrupt files (" + nrFilesToRepair.ToString() + " remaining), please do not remove the USB stick\n";
             if(repairList.Count > 0)
             {
+                lock (repairList)
                 foreach(KeyValuePair<string,string> entry in repairList)
                 {
                     converting.Text += entry.Value + "\n";

@@ -49,7 +49,7 @@ namespace WinCore
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            _onClickHandler(callbackArg);
+            if (_onClickHandler != null) _onClickHandler(callbackArg);
         }
 
 		private void CreateThumb(string mediaFile)
@@ -58,6 +58,9 @@ namespace WinCore
             player.Volume = 0.0;
             player.ScrubbingEnabled = true;
 			player.MediaOpened += new EventHandler(player_MediaOpened);
+			// A folder without a movie or an undecodable file never opens; closing the player
+			// releases it, and the thumbnail stays empty.
+			player.MediaFailed += (sender, e) => player.Close();
 			player.Open(new Uri(mediaFile));
 			// Seeks 2 s in so the preview is less likely to be a blank first frame;
 			// ScrubbingEnabled lets the paused player render that frame.

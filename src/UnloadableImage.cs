@@ -83,15 +83,14 @@ namespace WinCore
       {
           WebRequest request = WebRequest.Create(_src);
           WebResponse response = request.GetResponse();
-          respStr = response.GetResponseStream();
-
           // Every call writes to the same fixed file beside the assembly, so each download
-          // overwrites the previous one.
-          FileStream writer = File.Open(filepath, FileMode.Create);
-
-          respStr.CopyTo(writer);
-          writer.Close();
-          respStr.Close();
+          // overwrites the previous one. Both streams close also when the copy fails, so
+          // finally can delete the file.
+          using (respStr = response.GetResponseStream())
+          using (FileStream writer = File.Open(filepath, FileMode.Create))
+          {
+            respStr.CopyTo(writer);
+          }
 
           BitmapImage bmp = new BitmapImage();
 
