@@ -731,18 +731,18 @@ namespace WinCore
         {
             // The stick's root is taken from the file itself, since the UI thread nulls
             // repairRemovableDisk when the stick is pulled during the repair.
-            string root = Path.GetPathRoot(currentRepairFile.FullName);
+            string repairedFile = currentRepairFile.FullName.Replace(Path.GetPathRoot(currentRepairFile.FullName), "c:\\DalbeRa\\repairfiles\\");
             // A missing .h264 means the extraction failed. The original is then copied as it is,
             // so it counts as done and is not repaired again on every check.
-            if (File.Exists(currentRepairFile.FullName.Replace(root, "c:\\DalbeRa\\repairfiles\\").Replace(".mp4", ".h264")))
+            if (File.Exists(repairedFile.Replace(".mp4", ".h264")))
             {
-                FileInfo file = new FileInfo(currentRepairFile.FullName.Replace(root, "c:\\DalbeRa\\repairfiles\\").Replace(".mp4", ".h264"));
+                FileInfo file = new FileInfo(repairedFile.Replace(".mp4", ".h264"));
                 startRepairProcess2(file);
             }else
             {
                 try
                 {
-                    File.Copy(currentRepairFile.FullName, currentRepairFile.FullName.Replace(root, "c:\\DalbeRa\\repairfiles\\"), true);
+                    File.Copy(currentRepairFile.FullName, repairedFile, true);
                 }catch(Exception e1) { }
                 proc2_Exited(null,null);
             }
