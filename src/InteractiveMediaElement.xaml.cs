@@ -172,7 +172,7 @@ namespace WinCore
             // Entering rewind from normal playback starts the doubling again at 1, so the first
             // press gives 2x.
             if (!FBtimer.IsEnabled)
-                speedRatio = 1.0f;
+                speedRatio = 1.0;
 
             speedRatio *= 2.0;
 
@@ -195,7 +195,7 @@ namespace WinCore
             if (mediaElem1.NaturalDuration.HasTimeSpan && mediaElem1.Position >= mediaElem1.NaturalDuration.TimeSpan)
                 mediaElem1.Stop();
 
-            speedRatio = 1.0f;
+            speedRatio = 1.0;
             mediaElem1.SpeedRatio = speedRatio;
             mediaElem1.Play();
             FBtimer.Stop();
@@ -208,7 +208,7 @@ namespace WinCore
             // Switching from rewind to forward resets the ratio, so forward starts again at 2x
             // rather than carrying over the rewind speed.
             if (FBtimer.IsEnabled)
-                speedRatio = 1.0f;
+                speedRatio = 1.0;
             
             FBtimer.Stop();
 
@@ -427,7 +427,7 @@ namespace WinCore
             {
                 selectionPopup.UpdateLayout();
                 selectionPopup.Visibility = Visibility.Visible;
-                bool success = ((Thumbnail)selectionPopup.Children[0]).button.Focus();
+                ((Thumbnail)selectionPopup.Children[0]).button.Focus();
             }
         }
 
@@ -555,21 +555,21 @@ namespace WinCore
                     // A file counts as repaired when the same relative path exists under the
                     // repair folder. The stick's root, such as "E:\", is replaced by the folder
                     // path.
-                    if(MediaTools.IsMovie(file.Name) && !File.Exists(file.FullName.Replace(repairRemovableDisk.Name.ToString(), "c:\\DalbeRa\\repairfiles\\")))
+                    if(MediaTools.IsMovie(file.Name) && !File.Exists(file.FullName.Replace(repairRemovableDisk.Name, "c:\\DalbeRa\\repairfiles\\")))
                     {
                         ++nrFilesToRepair;
                     }
 
                     // Only one repair runs at a time. Later matches in this loop are counted but
                     // skipped until a later tick starts them.
-                    if (MediaTools.IsMovie(file.Name) && currentRepairProcesId == 0 && !File.Exists(file.FullName.Replace(repairRemovableDisk.Name.ToString(), "c:\\DalbeRa\\repairfiles\\")))
+                    if (MediaTools.IsMovie(file.Name) && currentRepairProcesId == 0 && !File.Exists(file.FullName.Replace(repairRemovableDisk.Name, "c:\\DalbeRa\\repairfiles\\")))
                     {
                         
                         currentRepairProcesId = 1;
 
-                        converting.SetValue(Canvas.TopProperty, (double)(element.Height / 2 - 100));
-                        loadingImage.SetValue(Canvas.TopProperty, (double)(element.Height / 2 - 180));
-                        loadingImage.SetValue(Canvas.LeftProperty, (double)(element.Width / 2 - 300));
+                        converting.SetValue(Canvas.TopProperty, element.Height / 2 - 100);
+                        loadingImage.SetValue(Canvas.TopProperty, element.Height / 2 - 180);
+                        loadingImage.SetValue(Canvas.LeftProperty, element.Width / 2 - 300);
 
                         loadingImage.Visibility = Visibility.Visible;
                         selectionPopup.Children.Clear();
@@ -633,7 +633,7 @@ namespace WinCore
             currentRepairFile = file;
             // Step one writes the raw video track to a .h264 file at the mirrored path. Step two
             // muxes it back into the .mp4 the check looks for.
-            string multimp4File = currentRepairFile.FullName.Replace(repairRemovableDisk.Name.ToString(), "c:\\DalbeRa\\repairfiles\\").Replace(".mp4",".h264");
+            string multimp4File = currentRepairFile.FullName.Replace(repairRemovableDisk.Name, "c:\\DalbeRa\\repairfiles\\").Replace(".mp4",".h264");
             string dirName = multimp4File.Substring(0,multimp4File.LastIndexOf("\\"));
             System.IO.Directory.CreateDirectory(dirName);
             ProcessStartInfo start = new ProcessStartInfo("C:/DalbeRa/mp4box/MP4Box.exe", "-raw 1 " + QuoteArgument(currentRepairFile.FullName) + " -out " + QuoteArgument(multimp4File));
@@ -754,7 +754,7 @@ namespace WinCore
             // Replaces the text after the last colon of the status line with "Done!". The drive
             // colon comes earlier in the path.
             lock (repairList)
-            repairList[currentRepairProcesId.ToString()] = repairList[currentRepairProcesId.ToString()].ToString().Substring(0, repairList[currentRepairProcesId.ToString()].ToString().LastIndexOf(':')) + ": Done!";
+            repairList[currentRepairProcesId.ToString()] = repairList[currentRepairProcesId.ToString()].Substring(0, repairList[currentRepairProcesId.ToString()].LastIndexOf(':')) + ": Done!";
             currentRepairProcesId = 0;
         }
 
