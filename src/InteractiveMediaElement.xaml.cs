@@ -633,10 +633,10 @@ namespace WinCore
             currentRepairFile = file;
             // Step one writes the raw video track to a .h264 file at the mirrored path. Step two
             // muxes it back into the .mp4 the check looks for.
-            string multimp4File = currentRepairFile.FullName.Replace(repairRemovableDisk.Name, "c:\\DalbeRa\\repairfiles\\").Replace(".mp4",".h264");
-            string dirName = multimp4File.Substring(0,multimp4File.LastIndexOf("\\"));
+            string h264File = currentRepairFile.FullName.Replace(repairRemovableDisk.Name, "c:\\DalbeRa\\repairfiles\\").Replace(".mp4",".h264");
+            string dirName = h264File.Substring(0,h264File.LastIndexOf("\\"));
             System.IO.Directory.CreateDirectory(dirName);
-            ProcessStartInfo start = new ProcessStartInfo("C:/DalbeRa/mp4box/MP4Box.exe", "-raw 1 " + QuoteArgument(currentRepairFile.FullName) + " -out " + QuoteArgument(multimp4File));
+            ProcessStartInfo start = new ProcessStartInfo("C:/DalbeRa/mp4box/MP4Box.exe", "-raw 1 " + QuoteArgument(currentRepairFile.FullName) + " -out " + QuoteArgument(h264File));
             start.UseShellExecute = false;
             start.CreateNoWindow = true;
             start.RedirectStandardOutput = true;
