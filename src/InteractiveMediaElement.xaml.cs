@@ -635,7 +635,7 @@ namespace WinCore
             // muxes it back into the .mp4 the check looks for.
             string h264File = currentRepairFile.FullName.Replace(repairRemovableDisk.Name, "c:\\DalbeRa\\repairfiles\\").Replace(".mp4",".h264");
             string dirName = h264File.Substring(0,h264File.LastIndexOf("\\"));
-            System.IO.Directory.CreateDirectory(dirName);
+            Directory.CreateDirectory(dirName);
             ProcessStartInfo start = new ProcessStartInfo("C:/DalbeRa/mp4box/MP4Box.exe", "-raw 1 " + QuoteArgument(currentRepairFile.FullName) + " -out " + QuoteArgument(h264File));
             start.UseShellExecute = false;
             start.CreateNoWindow = true;
@@ -727,7 +727,7 @@ namespace WinCore
             return sb.ToString();
         }
 
-        private void proc1_Exited(object sender, System.EventArgs e)
+        private void proc1_Exited(object sender, EventArgs e)
         {
             // The stick's root is taken from the file itself, since the UI thread nulls
             // repairRemovableDisk when the stick is pulled during the repair.
@@ -748,7 +748,7 @@ namespace WinCore
             }
         }
 
-        private void proc2_Exited(object sender, System.EventArgs e)
+        private void proc2_Exited(object sender, EventArgs e)
         {
             currentRepairFile = null;
             // Replaces the text after the last colon of the status line with "Done!". The drive
@@ -758,7 +758,7 @@ namespace WinCore
             currentRepairProcesId = 0;
         }
 
-        private void repairTimer_Tick(object sender, System.EventArgs e)
+        private void repairTimer_Tick(object sender, EventArgs e)
         {
             // Runs every 2.5 s even when no repair is running. Its text shows only while the
             // converting block is visible.

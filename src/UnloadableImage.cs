@@ -19,7 +19,7 @@ namespace WinCore
     private string _src = null;
     private string title = null;
     private Stream respStr = null;
-    private string filepath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\tempimage";
+    private string filepath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\tempimage";
 
     public string Src
     {
@@ -121,7 +121,7 @@ namespace WinCore
 
     private void UnloadableImage_DownloadFailed(object sender, System.Windows.Media.ExceptionEventArgs e)
     {
-      Core.Log.Warn("Downloading image " + _src + " failed with error: " + e.ErrorException.Message);
+      Log.Warn("Downloading image " + _src + " failed with error: " + e.ErrorException.Message);
     }
 
     public void Unload()
